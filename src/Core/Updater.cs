@@ -22,7 +22,7 @@ public sealed class Updater
     public const string CacheFile = "Selralio.cache.json";
 
     private static readonly HttpClient Http = CreateClient();
-    private static readonly JsonSerializerOptions Json = new()
+    internal static readonly JsonSerializerOptions Json = new()
     {
         PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
         PropertyNameCaseInsensitive = true,
