@@ -367,8 +367,12 @@ public sealed class Updater
         if (uri.IsFile)
             return new FileStream(uri.LocalPath, FileMode.Open, FileAccess.Read, FileShare.Read, 1 << 16, useAsync: true);
         var resp = await Http.GetAsync(uri, HttpCompletionOption.ResponseHeadersRead, ct);
-        resp.EnsureSuccessStatusCode();
-        return await resp.Content.ReadAsStreamAsync(ct);
+        try
+        {
+            resp.EnsureSuccessStatusCode();
+            return await resp.Content.ReadAsStreamAsync(ct);
+        }
+        catch { resp.Dispose(); throw; }
     }
 
     /// <summary>Downloads into a part file, hashes while writing, and only then renames into place.</summary>
