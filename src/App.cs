@@ -45,19 +45,19 @@ public partial class App : Application
         Log.Write($"início: pasta={Root} args=[{string.Join(' ', e.Args)}]");
 
         // This is checked before the update flags, so --definir wins when both are given.
-        if (Has("--definir", ref args))
+        if (Has("--definir", args))
         {
             Shutdown(Define(cs, args));
             return;
         }
 
-        if (Has("--atualizar", ref args) || Has("--reparar", ref args))
+        if (Has("--atualizar", args) || Has("--reparar", args))
         {
             // App de console em EXE WinExe: AttachConsole reaproveita o
             // terminal de quem chamou pra imprimir o progresso.
             AttachConsole(-1);
-            var repair = Has("--reparar", ref args);
-            var play = Has("--jogar", ref args);
+            var repair = Has("--reparar", args);
+            var play = Has("--jogar", args);
             Shutdown(await Headless(repair, play));
             return;
         }
@@ -67,12 +67,12 @@ public partial class App : Application
         MainWindow = window;
         window.Show();
 
-        if (Has("--configuracoes", ref args))
+        if (Has("--configuracoes", args))
             window.OpenSettings();
     }
 
     // Procura uma chave na linha de comando, sem diferenciar maiúsculas.
-    private static bool Has(string flag, ref List<string> args) =>
+    private static bool Has(string flag, List<string> args) =>
         args.Any(x => x.Equals(flag, StringComparison.OrdinalIgnoreCase));
 
     // Modo sem janela: sincroniza (ou repara) e, se pedido, abre o jogo.
