@@ -335,8 +335,7 @@ public sealed class Updater
         // its own URL and a cache in between cannot serve an older copy.
         var u = new Uri(filesBase, EscapePath(f.Path));
         if (u.Scheme is not "http" and not "https" || string.IsNullOrEmpty(f.Sha256)) return u;
-        var builder = new UriBuilder(u) { Query = "v=" + f.Sha256[..Math.Min(16, f.Sha256.Length)] };
-        return builder.Uri;
+        return new UriBuilder(u) { Query = "v=" + f.Sha256[..Math.Min(16, f.Sha256.Length)] }.Uri;
     }
 
     private static string EscapePath(string path) =>
